@@ -118,18 +118,18 @@ namespace Vintagestory.Host
             entities.Clear();
         }
 
-        /// <summary>Saves every block entity and loads it again: a new instance, its saved data, then Initialize.</summary>
+        /// <summary>Saves every block entity and loads it again, as a chunk loads: each new instance gets its saved data, then all are initialized.</summary>
         public void SaveAndLoad()
         {
-            var saved = entities.Values.Select(be => { var tree = new TreeAttribute(); be.ToTreeAttributes(tree); return (be, tree); }).ToList();
+            var saved = entities.Values.Select(be => { var tree = new TreeAttribute(); be.ToTreeAttributes(tree); return (be.GetType(), tree); }).ToList();
             Unload();
-            foreach (var (old, tree) in saved)
+            var loaded = saved.Select(s => (BlockEntity)Activator.CreateInstance(s.Item1)).ToList();
+            foreach (var (be, tree) in loaded.Zip(saved.Select(s => s.tree)))
             {
-                var be = (BlockEntity)Activator.CreateInstance(old.GetType());
                 be.FromTreeAttributes(tree, this);
                 entities[be.Pos.Copy()] = be;
-                be.Initialize(api);
             }
+            foreach (var be in loaded) be.Initialize(api);
         }
 
         internal void LoadRegistries(AssetManager assets)
