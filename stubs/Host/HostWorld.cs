@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -25,7 +26,7 @@ namespace Vintagestory.Host
         public HostPlayer Player { get; }
         public List<Block> Blocks { get; } = new();
         public List<Item> Items { get; } = new();
-        public List<GridRecipe> GridRecipes { get; } = new();
+        public List<GridRecipe> GridRecipes { [MethodImpl(MethodImplOptions.NoInlining)] get; } = new();
         public List<BarrelRecipe> BarrelRecipes { get; } = new();
         /// <summary>Client side: what the last redraw of each block put into the chunk mesh.</summary>
         public Dictionary<BlockPos, List<MeshData>> ChunkMeshes { get; } = new();
