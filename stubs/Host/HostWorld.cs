@@ -30,7 +30,7 @@ namespace Vintagestory.Host
         public List<BarrelRecipe> BarrelRecipes { get; } = new();
         /// <summary>Client side: what the last redraw of each block put into the chunk mesh.</summary>
         public Dictionary<BlockPos, List<MeshData>> ChunkMeshes { get; } = new();
-        public Random Rand { get; } = new();
+        public Random Rand { get; set; } = new();
 
         internal HostWorld(HostApi api)
         {
