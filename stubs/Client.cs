@@ -46,7 +46,7 @@ namespace Vintagestory.API.Client
         void SendPacket<T>(T message);
     }
 
-    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowNear, AfterPostProcessing, Ortho, Done }
+    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, Ortho, Done }
 
     public interface IRenderer : IDisposable
     {
@@ -74,9 +74,7 @@ namespace Vintagestory.API.Client
 
     public class MultiTextureMeshRef : IDisposable
     {
-        public readonly MeshData Mesh;
         public bool Disposed { get; private set; }
-        public MultiTextureMeshRef(MeshData mesh) { Mesh = mesh; }
         public void Dispose() => Disposed = true;
     }
 
@@ -112,8 +110,6 @@ namespace Vintagestory.API.Client
             for (int i = 0; i < VerticesCount; i++) move(new[] { xyz[i * 3], xyz[i * 3 + 1], xyz[i * 3 + 2] }).CopyTo(xyz, i * 3);
             return this;
         }
-
-        public MeshData Clone() => new() { xyz = (float[])xyz.Clone(), VerticesCount = VerticesCount };
     }
 
     public interface ITesselatorAPI

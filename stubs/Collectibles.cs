@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
@@ -84,12 +83,7 @@ namespace Vintagestory.API.Common
 
         public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
 
-        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
-        {
-            var dsc = new StringBuilder();
-            world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, dsc);
-            return dsc.ToString();
-        }
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";
 
         public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) =>
             new[] { new WorldInteraction { ActionLangCode = "blockhelp-break" } };
@@ -104,8 +98,6 @@ namespace Vintagestory.API.Common
         public ItemStack(CollectibleObject collectible, int stacksize = 1) { Collectible = collectible; StackSize = stacksize; }
 
         public EnumItemClass Class => Collectible.ItemClass;
-        public int Id => Collectible.Id;
-        public Block Block => Collectible as Block;
         public Item Item => Collectible as Item;
 
         public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone() };
@@ -116,7 +108,6 @@ namespace Vintagestory.API.Common
     public class ItemSlot
     {
         public ItemStack Itemstack;
-        public bool Empty => Itemstack == null;
 
         public ItemStack TakeOut(int quantity)
         {
@@ -183,7 +174,6 @@ namespace Vintagestory.API.Common
     {
         public EnumTransitionType Type;
         public JsonItemStack TransitionedStack;
-        public float TransitionRatio = 1;
 
         public TransitionableProperties Clone()
         {
@@ -253,8 +243,6 @@ namespace Vintagestory.API.Common
             CallbackHandlers.Clear();
         }
 
-        public virtual void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) { }
-
         /// <summary>Client side: return true to replace the block's own mesh with what was added to mesher.</summary>
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
     }
@@ -306,7 +294,6 @@ namespace Vintagestory.API.Common
     public class GridRecipe
     {
         public string IngredientPattern;
-        public int Width = 3, Height = 3;
         public Dictionary<string, GridRecipeIngredient> Ingredients;
         public GridRecipeIngredient[] ResolvedIngredients;
         public CraftingRecipeIngredient Output;

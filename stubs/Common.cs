@@ -59,7 +59,6 @@ namespace Vintagestory.API.Common
 
     public interface ILogger
     {
-        void Notification(string format, params object[] args);
         void Warning(string format, params object[] args);
         void Error(string format, params object[] args);
     }
@@ -124,10 +123,8 @@ namespace Vintagestory.API.Common
 
     public class ModInfo
     {
-        public string Type { get; set; }
         public string ModID { get; set; }
         public string Name { get; set; }
-        public string Version { get; set; }
     }
 
     public class Mod

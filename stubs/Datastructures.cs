@@ -29,7 +29,6 @@ namespace Vintagestory.API.Datastructures
         string GetString(string key, string defaultValue = null);
         void SetAttribute(string key, IAttribute value);
         ITreeAttribute GetTreeAttribute(string key);
-        void RemoveAttribute(string key);
         ITreeAttribute Clone();
         string ToJsonToken();
     }
@@ -67,7 +66,6 @@ namespace Vintagestory.API.Datastructures
         public string GetString(string key, string defaultValue = null) => Raw(key) as string ?? defaultValue;
         public void SetAttribute(string key, IAttribute value) => attributes[key] = value;
         public ITreeAttribute GetTreeAttribute(string key) => this[key] as ITreeAttribute;
-        public void RemoveAttribute(string key) => attributes.Remove(key);
 
         public ITreeAttribute Clone()
         {
@@ -108,9 +106,7 @@ namespace Vintagestory.API.Datastructures
         public bool Exists => Token != null && Token.Type != JTokenType.Null;
         public string AsString(string defaultValue = null) => Exists ? Token.ToString() : defaultValue;
         public T[] AsArray<T>(T[] defaultValue = null) => Token is JArray ? Token.ToObject<T[]>() : defaultValue;
-        public T AsObject<T>(T defaultValue = default) => Exists ? Token.ToObject<T>() : defaultValue;
         public IAttribute ToAttribute() => Exists ? TreeAttribute.FromJson(Token) : null;
-        public override string ToString() => Token?.ToString(Formatting.None);
     }
 
     class JsonObjectConverter : JsonConverter<JsonObject>

@@ -131,7 +131,6 @@ namespace Vintagestory.GameContent
     public class BarrelRecipe
     {
         public string Code;
-        public double SealHours;
         public BarrelRecipeIngredient[] Ingredients;
         public BarrelOutputStack Output;
 

@@ -33,7 +33,6 @@ namespace Vintagestory.API.MathTools
         public float X, Y, Z;
         public Vec3f() { }
         public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public override string ToString() => $"{X}, {Y}, {Z}";
     }
 
     public class Vec3d
@@ -42,7 +41,6 @@ namespace Vintagestory.API.MathTools
         public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vec3d AddCopy(double x, double y, double z) => new Vec3d(X + x, Y + y, Z + z);
-        public override string ToString() => $"{X}, {Y}, {Z}";
     }
 
     public class BlockFacing

@@ -232,7 +232,7 @@ namespace Vintagestory.Host
 
         public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data)
         {
-            Uploaded.Add(new MultiTextureMeshRef(data));
+            Uploaded.Add(new MultiTextureMeshRef());
             return Uploaded[^1];
         }
 
@@ -278,7 +278,6 @@ namespace Vintagestory.Host
             if (Echo) Console.WriteLine($"[{level}] {Entries[^1].Message}");
         }
 
-        public void Notification(string format, params object[] args) => Log("Notification", format, args);
         public void Warning(string format, params object[] args) => Log("Warning", format, args);
         public void Error(string format, params object[] args) => Log("Error", format, args);
     }
