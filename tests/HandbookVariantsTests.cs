@@ -46,6 +46,12 @@ public class HandbookVariantsTests
         Assert.Null(HandbookVariants.VariantOf(host.Client, head, coat2));
         Assert.Equal(GuiHandbookItemStackPage.PageCodeForStack(Hosts.Specimen(world, "taxidermy:head", "wolf")),
             HandbookVariants.PageCodeFor(host.Client, new ItemStack(head)));
+        // A plain head listed on the coat-2 hide's page shows as that page's head, keeping its own size.
+        HandbookVariants.BuildingPrefix(new DummySlot(Hosts.Specimen(world, "taxidermy:hide", "wolf", 2)), out var state);
+        var entry = new ItemStack(head, 3);
+        HandbookVariants.ListEntryPrefix(host.Client, ref entry);
+        HandbookVariants.BuildingFinalizer(null, state);
+        Assert.Equal(("head wolf 0 grey", 3), (Describe(entry), entry.StackSize));
         Assert.Equal(new[] { "hide wolf 0 grey" }, Section(host, Hosts.Specimen(world, "taxidermy:head", "wolf", 1), "handbook-turnsinto").Select(Describe));
         Assert.Equal(new[] { "hide bear 0 brown" }, Section(host, Hosts.Specimen(world, "taxidermy:head", "bear"), "handbook-turnsinto").Select(Describe));
     }
@@ -75,11 +81,19 @@ public class HandbookVariantsTests
         var rock = new BarrelRecipe { Code = "rock", Ingredients = new[] { new BarrelRecipeIngredient { Type = EnumItemClass.Block, Code = new AssetLocation("game:rock-granite") } },
             Output = new BarrelOutputStack { Type = EnumItemClass.Block, Code = new AssetLocation("game:rock-granite") } };
         Assert.True(rock.Resolve(host.Client.World));
+        var hides = new GridRecipe { IngredientPattern = "S", Ingredients = new() { ["S"] = new GridRecipeIngredient { Type = EnumItemClass.Item, Code = new AssetLocation("taxidermy:hide") } },
+            Output = new CraftingRecipeIngredient { Type = EnumItemClass.Item, Code = new AssetLocation("taxidermy:hide") } };
+        Assert.True(hides.ResolveIngredients(host.Client.World));
+        var grid = host.Client.World.GridRecipes;
         HandbookVariants.BuildingPrefix(new DummySlot(Hosts.Specimen(host.Client.World, "taxidermy:hide", "wolf")), out var state);
         var before = host.Client.GetBarrelRecipes();
         Assert.Same(before, host.Client.GetBarrelRecipes());
         host.Client.World.BarrelRecipes.Add(rock);
+        grid.Add(hides);
         var after = host.Client.GetBarrelRecipes();
+        // Each listed hide gets its own copy of the hide-from-hide recipe, beside the three mounts.
+        Assert.Equal(new[] { "hide wolf 0 grey", "hide wolf 2 grey", "hide bear 0 brown" },
+            ((IWorldAccessor)host.Client.World).GridRecipes.Skip(3).Select(r => Describe(r.ResolvedIngredients[0].ResolvedItemStack)));
         HandbookVariants.BuildingFinalizer(null, state);
         Assert.Equal(before.Count + 1, after.Count);
         Assert.Single(after, r => r == rock);

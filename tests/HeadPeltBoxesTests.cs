@@ -41,8 +41,15 @@ public class HeadPeltBoxesTests
             Hosts.Box(filler.GetCollisionBoxes(side, beside).Single(), 0, 0, 0, 0.5f, 0.625f, 0.75f);
         }
 
-        host.Display(At, null);
+        // A hide in its place is measured again at the next query: flat, and reaching past the cell on the +z side.
         var client = host.Client.World;
+        host.Display(At, Hosts.Specimen(host.Server.World, "taxidermy:hide", "wolf"));
+        Hosts.Box(client.GetBlock(At).GetSelectionBoxes(client, At).Single(), 0, 0, 0, 1, 0.0625f, 1.25f);
+        Assert.Equal(0, host.Server.World.GetBlock(beside).Id);
+        beside = At.AddCopy(0, 0, 1);
+        Assert.IsType<BlockAutoBoxesFiller>(host.Server.World.GetBlock(beside));
+
+        host.Display(At, null);
         Hosts.Box(client.GetBlock(At).GetSelectionBoxes(client, At).Single(), 0, 0, 0, 1, 0.125f, 1);
         Hosts.Box(client.GetBlock(At).GetCollisionBoxes(client, At).Single(), 0, 0, 0, 1, 0.125f, 1);
         host.Tick(2000);

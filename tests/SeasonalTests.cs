@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Vintagestory.API.MathTools;
 using Vintagestory.Host;
@@ -73,6 +74,7 @@ public class SeasonalTests
     public void TurningTheSettingOffPutsTheHeadBackAndDisposesTheRenderer()
     {
         using var host = InSeasonWithAMount();
+        Assert.Contains("\"SeasonalEffects\": true", File.ReadAllText(Path.Combine(host.ConfigFolder, "taxidermy.json")));
         host.Client.StoreModConfig(new TaxidermyConfig { SeasonalEffects = false }, "taxidermy.json");
         host.Client.Event.PushEvent("configlib:taxidermy:config-saved");
         Assert.Single(host.Client.Event.Renderers);
