@@ -180,7 +180,6 @@ namespace Vintagestory.API.Common
     public interface IPlayer
     {
         string PlayerName { get; }
-        string PlayerUID { get; }
         EntityPlayer Entity { get; }
     }
 }

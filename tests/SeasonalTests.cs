@@ -46,6 +46,9 @@ public class SeasonalTests
 
         var nose = NoseAfterFrame(host, -3, 1.5);
 
+        Assert.Same(host.Client.Render.Uploaded.Single(), host.Client.Render.Rendered.Single());
+        Assert.True(host.Client.Render.Shaders.Single().Stopped);
+
         // The player stands 26.6 degrees off the nose, so the head turns the full 25 degrees their way.
         Assert.Equal(MathF.Sin(25 * GameMath.DEG2RAD), nose[2], 3);
         Assert.Equal(-MathF.Cos(25 * GameMath.DEG2RAD), nose[0], 3);

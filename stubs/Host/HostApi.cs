@@ -208,7 +208,6 @@ namespace Vintagestory.Host
     {
         internal HostPlayer(IWorldAccessor world) { Entity = new EntityPlayer { World = world, Player = this }; Entity.Pos.SetPos(0.5, 1, 0.5); }
         public string PlayerName => "player";
-        public string PlayerUID => "player-uid";
         public EntityPlayer Entity { get; }
     }
 
@@ -245,7 +244,7 @@ namespace Vintagestory.Host
         public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0) => Rendered.Add(mmr);
     }
 
-    /// <summary>Turns each shape element into the eight corners of its box, in block units.</summary>
+    /// <summary>Turns each shape element into the eight corners of its box, in block units (no rotations).</summary>
     sealed class HostTesselator : ITesselatorAPI
     {
         readonly ICoreAPI api;
@@ -259,8 +258,6 @@ namespace Vintagestory.Host
                 for (int i = 0; i < 8; i++)
                     modeldata.AddVertex((float)((i & 1) == 0 ? element.From[0] : element.To[0]) / 16f,
                         (float)((i & 2) == 0 ? element.From[1] : element.To[1]) / 16f, (float)((i & 4) == 0 ? element.From[2] : element.To[2]) / 16f);
-            if (meshRotationDeg != null)
-                modeldata.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), meshRotationDeg.X * GameMath.DEG2RAD, meshRotationDeg.Y * GameMath.DEG2RAD, meshRotationDeg.Z * GameMath.DEG2RAD);
         }
 
         public void TesselateItem(Item item, out MeshData modeldata) =>

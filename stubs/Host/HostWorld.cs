@@ -47,7 +47,6 @@ namespace Vintagestory.Host
         IPlayer[] IWorldAccessor.AllOnlinePlayers => new IPlayer[] { Player };
         IServerPlayer[] IServerWorldAccessor.AllOnlinePlayers => new IServerPlayer[] { Player };
         IClientPlayer IClientWorldAccessor.Player => Player;
-        public IEnumerable<BlockEntity> BlockEntities => entities.Values;
 
         public Block GetBlock(AssetLocation blockCode) => Blocks.FirstOrDefault(b => b.Code.Equals(blockCode));
         public Item GetItem(AssetLocation itemCode) => Items.FirstOrDefault(i => i.Code.Equals(itemCode));
