@@ -8,17 +8,17 @@ namespace Taxidermy;
 
 public class TaxidermyConfig
 {
-    private const string File = "taxidermy.json";
+    private const string FileName = "taxidermy.json";
 
     /// <summary>Whether the seasonal head tracking may run on this client.</summary>
     public bool SeasonalEffects { get; set; } = true;
 
     public static TaxidermyConfig Load(ICoreAPI api)
     {
-        var config = api.LoadModConfig<TaxidermyConfig>(File);
+        var config = api.LoadModConfig<TaxidermyConfig>(FileName);
         if (config != null) return config;
         config = new TaxidermyConfig();
-        api.StoreModConfig(config, File);
+        api.StoreModConfig(config, FileName);
         return config;
     }
 }
