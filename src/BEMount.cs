@@ -131,8 +131,8 @@ public class BEMount : BlockEntity, IAutoBoxesOwner
     }
 
     /// <summary>Scales a mesh like the box, then turns it like the box.</summary>
-    private MeshData Place(MeshData mesh) =>
-        mesh.Scale(new Vec3f(0.5f, 0, 0.5f), Scale, Scale, Scale).Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0, Rotation, 0);
+    private MeshData Place(MeshData mesh, float scale) =>
+        mesh.Scale(new Vec3f(0.5f, 0, 0.5f), scale, scale, scale).Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0, Rotation, 0);
 
     public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
     {
@@ -141,18 +141,18 @@ public class BEMount : BlockEntity, IAutoBoxesOwner
         if (shape == null) return false;
         var apart = DrawHeadSeparately?.Invoke(this) == true ? Definition?.HeadElements ?? Array.Empty<string>() : Array.Empty<string>();
         var first = shape.Elements.FirstOrDefault(e => apart.Contains(e.Name));
+        float s = Scale;
         tessThreadTesselator.TesselateShape(Block, shape, out var body, null, null,
             shape.Elements.Select(e => e.Name).Where(n => first == null || !apart.Contains(n)).ToArray());
-        mesher.AddMeshData(Place(body));
+        mesher.AddMeshData(Place(body, s));
         SeparateHead = null;
         HeadPivot = null;
         if (first != null)
         {
             tessThreadTesselator.TesselateShape(Block, shape, out var head, null, null, apart);
-            SeparateHead = Place(head);
+            SeparateHead = Place(head, s);
             // The pivot goes through the same scale and turn as the mesh.
             var origin = first.RotationOrigin ?? first.From;
-            float s = Scale;
             var turned = new float[3];
             Mat4f.MulWithVec3(Mat4f.RotateXYZ(Mat4f.Create(), 0, Rotation, 0), new[] {
                 ((float)origin[0] / 16f - 0.5f) * s, (float)origin[1] / 16f * s - 0.5f, ((float)origin[2] / 16f - 0.5f) * s }, turned);
