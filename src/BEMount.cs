@@ -19,7 +19,7 @@ public class BEMount : BlockEntity, IAutoBoxesOwner
 {
     /// <summary>Asked at each tesselation whether the head is drawn apart from the chunk mesh.</summary>
     public static Func<BEMount, bool> DrawHeadSeparately;
-    /// <summary>Raised after each tesselation, once SeparateHead and HeadPivot are set or cleared.</summary>
+    /// <summary>Raised on the main thread after each tesselation, once SeparateHead and HeadPivot are set or cleared.</summary>
     public static event Action<BEMount> HeadChanged;
     /// <summary>Raised when the mount is removed or unloaded.</summary>
     public static event Action<BEMount> MountGone;
@@ -158,7 +158,9 @@ public class BEMount : BlockEntity, IAutoBoxesOwner
                 ((float)origin[0] / 16f - 0.5f) * s, (float)origin[1] / 16f * s - 0.5f, ((float)origin[2] / 16f - 0.5f) * s }, turned);
             HeadPivot = new Vec3f(turned[0] + 0.5f, turned[1] + 0.5f, turned[2] + 0.5f);
         }
-        HeadChanged?.Invoke(this);
+        // Tesselation runs on the game's tesselation thread; the listeners upload meshes and register renderers, which
+        // only the main thread may do.
+        Api.Event.EnqueueMainThreadTask(() => HeadChanged?.Invoke(this), "taxidermy-head");
         return true;
     }
 }

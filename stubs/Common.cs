@@ -88,6 +88,7 @@ namespace Vintagestory.API.Common
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         long RegisterCallback(Action<float> OnTimePassed, int millisecondDelay);
         void UnregisterCallback(long listenerId);
+        void EnqueueMainThreadTask(Action action, string code);
         void RegisterEventBusListener(EventBusListenerDelegate OnEvent, double priority = 0.5, string filterByEventName = null);
         void PushEvent(string eventName, IAttribute data = null);
     }

@@ -19,7 +19,11 @@ public class SeasonalTests
         world.SetBlock(Hosts.Id(world, "game:rock-granite"), Ground);
         host.UseItem(Hosts.Specimen(world, "taxidermy:mount", "wolf"), Ground, BlockFacing.UP);
         Assert.Equal(16, host.Client.World.ChunkMeshes[At].Sum(m => m.VerticesCount));
+        // The client learns of each tesselated head on its main thread, at the next tick.
+        host.Tick(50);
         host.Server.Network.GetChannel("taxidermyseasonal").SendPacket(new SeasonalPacket { Active = true }, world.Player);
+        Assert.Empty(host.Client.Event.Renderers);
+        host.Tick(50);
         return host;
     }
 

@@ -2,12 +2,14 @@
 // events and clock (advanced by the host, never by waiting), loopback network channels that serialise
 // with protobuf-net, a recording renderer, a box tesselator, players, logging, assets and mod config.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
@@ -89,12 +91,13 @@ namespace Vintagestory.Host
         protected override void StartSide(ModSystem system) => system.StartClientSide(this);
     }
 
-    /// <summary>One side's events, tick listeners, callbacks, event bus and renderers, on a clock the host advances.</summary>
+    /// <summary>One side's events, tick listeners, callbacks, main thread tasks, event bus and renderers, on a clock the host advances.</summary>
     public sealed class HostEvents : IServerEventAPI, IClientEventAPI
     {
         sealed class Timer { public long Id, Due, Last; public int Interval; public Action<float> Handler; }
 
         readonly List<Timer> timers = new();
+        readonly ConcurrentQueue<Action> mainThreadTasks = new();
         readonly List<(EventBusListenerDelegate Handler, double Priority, string Filter)> listeners = new();
         long now, lastId;
 
@@ -113,7 +116,9 @@ namespace Vintagestory.Host
             return lastId;
         }
 
-        /// <summary>Runs every listener and callback that falls due within the next milliseconds, in time order.</summary>
+        public void EnqueueMainThreadTask(Action action, string code) => mainThreadTasks.Enqueue(action);
+
+        /// <summary>Runs every listener and callback that falls due within the next milliseconds, in time order, then the queued main thread tasks.</summary>
         internal void Advance(long milliseconds)
         {
             long end = now + milliseconds;
@@ -124,6 +129,7 @@ namespace Vintagestory.Host
                 if (timer.Interval > 0) timer.Due += timer.Interval; else timers.Remove(timer);
                 timer.Handler(dt);
             }
+            while (mainThreadTasks.TryDequeue(out var task)) task();
             now = end;
         }
 
@@ -231,6 +237,8 @@ namespace Vintagestory.Host
 
         public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data)
         {
+            // As with the game's graphics context, only the main thread may upload.
+            if (Environment.CurrentManagedThreadId != RuntimeEnv.MainThreadId) throw new InvalidOperationException("Meshes are uploaded on the main thread only");
             Uploaded.Add(new MultiTextureMeshRef());
             return Uploaded[^1];
         }

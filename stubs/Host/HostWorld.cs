@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -98,16 +100,28 @@ namespace Vintagestory.Host
             if (redrawOnClient) MarkBlockDirty(be.Pos);
         }
 
-        /// <summary>Client: runs the block entity's tesselation, else the block's own shape, into the chunk mesh.</summary>
+        /// <summary>Client: runs the block entity's tesselation, else the block's own shape, into the chunk mesh, on a
+        /// thread of its own as the game's tesselation thread does.</summary>
         internal void Redraw(BlockPos pos)
         {
             var pool = new MeshPool();
             var tesselator = ((ClientApi)api).Tesselator;
-            if (GetBlockEntity(pos)?.OnTesselation(pool, tesselator) != true && GetBlock(pos).Shape?.Base is AssetLocation shape)
+            Exception failed = null;
+            var thread = new Thread(() =>
             {
-                tesselator.TesselateShape(GetBlock(pos), Shape.TryGet(api, shape.WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json")), out var mesh);
-                pool.AddMeshData(mesh);
-            }
+                try
+                {
+                    if (GetBlockEntity(pos)?.OnTesselation(pool, tesselator) != true && GetBlock(pos).Shape?.Base is AssetLocation shape)
+                    {
+                        tesselator.TesselateShape(GetBlock(pos), Shape.TryGet(api, shape.WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json")), out var mesh);
+                        pool.AddMeshData(mesh);
+                    }
+                }
+                catch (Exception e) { failed = e; }
+            });
+            thread.Start();
+            thread.Join();
+            if (failed != null) ExceptionDispatchInfo.Throw(failed);
             ChunkMeshes[pos.Copy()] = pool.Meshes;
         }
 
