@@ -60,7 +60,11 @@ public class AutoBoxesTests
         Assert.Equal(1.5, seen.HitPosition.Y, 5);
 
         var fillerBlock = world.GetBlock(filler);
-        Assert.Equal("taxidermy:mount", fillerBlock.OnPickBlock(world, filler).Collectible.Code.ToString());
+        // Picking a filler, or breaking the mount, gives the mount item back with its specimen.
+        var picked = fillerBlock.OnPickBlock(world, filler);
+        Assert.IsType<ItemMount>(picked.Collectible);
+        Assert.Equal("bear", picked.Attributes.GetString("definition"));
+        Assert.Equal("bear", world.GetBlock(at).GetDrops(world, at, null).Single().Attributes.GetString("definition"));
         Assert.Equal("Mount", fillerBlock.GetPlacedBlockName(world, filler));
         Assert.Equal(world.GetBlock(at).GetPlacedBlockInteractionHelp(world, new BlockSelection { Position = at }, null).Single().ActionLangCode,
             fillerBlock.GetPlacedBlockInteractionHelp(world, new BlockSelection { Position = filler }, null).Single().ActionLangCode);
