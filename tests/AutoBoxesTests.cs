@@ -30,6 +30,11 @@ public class AutoBoxesTests
         world.SetBlock(Hosts.Id(world, "game:rock-granite"), at.AddCopy(-1, 0, 0));
         world.SetBlock(Hosts.Id(world, "game:water-still-7"), at.AddCopy(1, 0, 0), BlockLayersAccess.Fluid);
         host.DeniedClaims.Add(at.AddCopy(-1, 1, 0));
+        // Where the claim refuses the mount's own cell, nothing is placed and the item stays.
+        host.DeniedClaims.Add(at);
+        Assert.NotNull(host.UseItem(Hosts.Specimen(world, "taxidermy:mount", "bear"), ground, BlockFacing.UP).Itemstack);
+        Assert.Equal(0, world.GetBlock(at).Id);
+        host.DeniedClaims.Remove(at);
 
         var slot = host.UseItem(Hosts.Specimen(world, "taxidermy:mount", "bear"), ground, BlockFacing.UP);
 
