@@ -93,9 +93,10 @@ public class BlockAutoBoxesFiller : Block
     public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer,
         BlockSelection blockSel)
     {
-        // With no owner the interaction is refused and does not start.
+        // With no owner, or for a player whom the owner's claim refuses, the interaction does not start.
         var owner = OwnerOf(world.BlockAccessor, blockSel.Position);
         return owner != null &&
+            (byPlayer == null || world.Claims.TestAccess(byPlayer, owner, EnumBlockAccessFlags.Use) == EnumWorldAccessResponse.Granted) &&
             world.BlockAccessor.GetBlock(owner).OnBlockInteractStart(world, byPlayer,
                 Forwarded(blockSel, owner));
     }

@@ -58,7 +58,16 @@ public class AutoBoxesTests
 
         var harmony = new Harmony("tests.interact");
         harmony.Patch(AccessTools.Method(typeof(Block), nameof(Block.OnBlockInteractStart)), new HarmonyMethod(typeof(AutoBoxesTests), nameof(Capture)));
-        try { host.Interact(filler, new Vec3d(0.3, 0.5, 0.5), 2); }
+        try
+        {
+            // A player whom the mount's claim refuses does not reach it through a filler.
+            seen = null;
+            host.DeniedClaims.Add(at);
+            host.Interact(filler, new Vec3d(0.3, 0.5, 0.5), 2);
+            Assert.Null(seen);
+            host.DeniedClaims.Remove(at);
+            host.Interact(filler, new Vec3d(0.3, 0.5, 0.5), 2);
+        }
         finally { harmony.UnpatchAll("tests.interact"); }
         Assert.Equal(at, seen.Position);
         Assert.Equal(0, seen.SelectionBoxIndex);
