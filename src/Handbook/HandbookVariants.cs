@@ -349,19 +349,16 @@ namespace Taxidermy.Handbook
             return plain;
         }
 
-        private static GridRecipe GridCopy(
-            ICoreAPI    api,
-            GridRecipe  recipe,
-            ItemStack   made
-        ) {
+        private static GridRecipe GridCopy(ICoreAPI api, GridRecipe recipe, ItemStack made)
+        {
             // The output stack's specimen data picks the variant for every head and hide
             // ingredient.
-            var data   = Specimen.Of(made);
+            var data = Specimen.Of(made);
             var result = recipe.Clone();
-            
+
             result.ResolvedIngredients = recipe.ResolvedIngredients.Select(i => i?.Clone()).ToArray();
-            result.Output              = recipe  .Output   .Clone ();
-            
+            result.Output = recipe.Output.Clone();
+
             foreach (var i in result.ResolvedIngredients)
             {
                 var item = i?.ResolvedItemStack?.Collectible;
@@ -376,20 +373,17 @@ namespace Taxidermy.Handbook
         }
 
         /// <summary>Makes an ingredient show and match this exact stack, attributes included.</summary>
-        private static void Show(
-            CraftingRecipeIngredient ingredient,
-            ItemStack                stack,
-            int                      size
-        ) {
+        private static void Show(CraftingRecipeIngredient ingredient, ItemStack stack, int size)
+        {
             var sized = Sized(stack, size);
             // Setting the resolved stack makes the ingredient both display and match this variant.
-            ownStack(ingredient)           = sized;
+            ownStack(ingredient) = sized;
             // The attributes are cloned again so the ingredient does not share them with the stack
             // it shows.
-            ingredient.ResolvedAttributes  = sized.Attributes.Clone();
+            ingredient.ResolvedAttributes = sized.Attributes.Clone();
             // The JSON attributes are rebuilt from the stack's own attributes, so they agree with
             // the resolved stack.
-            ingredient.Attributes          = new JsonObject(JToken.Parse(stack.Attributes.ToJsonToken()));
+            ingredient.Attributes = new JsonObject(JToken.Parse(stack.Attributes.ToJsonToken()));
         }
 
         private static ItemStack Sized(ItemStack stack, int size)
