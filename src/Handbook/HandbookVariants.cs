@@ -59,8 +59,8 @@ namespace Taxidermy.Handbook
         /// The source list, its count when expanded, and the expanded list. A different list
         /// object, or the same list with a new count, is expanded again.
         /// </summary>
-        private static (List<BarrelRecipe> From, int N, List<BarrelRecipe> Mine) barrel;
-        private static (List<GridRecipe> From, int N, List<GridRecipe> Mine) grid;
+        private static (List<BarrelRecipe> From, int Count, List<BarrelRecipe> Expanded) barrel;
+        private static (List<GridRecipe> From, int Count, List<GridRecipe> Expanded) grid;
 
         public static void Apply(ICoreClientAPI capi)
         {
@@ -270,16 +270,16 @@ namespace Taxidermy.Handbook
         private static List<BarrelRecipe> BarrelFor(ICoreAPI api, List<BarrelRecipe> original)
         {
             // Repeated calls with the same list and count reuse the earlier expansion.
-            lock (gate) if (barrel.From == original && barrel.N == original.Count && barrel.Mine != null) return barrel.Mine;
+            lock (gate) if (barrel.From == original && barrel.Count == original.Count && barrel.Expanded != null) return barrel.Expanded;
 
             // Only recipes that make a head or hide from a head or hide are expanded. The rest
             // pass through as they are.
-            var copies = original.Where(r => r?.Output?.ResolvedItemStack?.Collectible is ItemHead or ItemTaxidermyHide
+            var toExpand = original.Where(r => r?.Output?.ResolvedItemStack?.Collectible is ItemHead or ItemTaxidermyHide
                                              && r.Ingredients?.Any(i => i?.ResolvedItemStack?.Collectible is ItemHead or ItemTaxidermyHide) == true).ToList();
             // Except also yields each remaining recipe only once. The expanded originals are
             // dropped, and only their copies are added.
-            var mine = original.Except(copies).ToList();
-            foreach (var recipe in copies)
+            var expanded = original.Except(toExpand).ToList();
+            foreach (var recipe in toExpand)
             {
                 // This index always exists, because the filter above required such an ingredient.
                 int head = System.Array.FindIndex(recipe.Ingredients, i => i?.ResolvedItemStack?.Collectible is ItemHead or ItemTaxidermyHide);
@@ -298,13 +298,13 @@ namespace Taxidermy.Handbook
                     // The swapped ingredient keeps the recipe's original quantity.
                     Show(copy.Ingredients[head], variant, recipe.Ingredients[head].ResolvedItemStack.StackSize);
                     copy.Output.ResolvedItemStack = Sized(made, recipe.Output.ResolvedItemStack.StackSize);
-                    mine.Add(copy);
+                    expanded.Add(copy);
                 }
             }
 
             // The result is cached under the list and count it was built from.
-            lock (gate) barrel = (original, original.Count, mine);
-            return mine;
+            lock (gate) barrel = (original, original.Count, expanded);
+            return expanded;
         }
 
         /// <summary>Mount recipes are copied per listed mount, from the recipe whose head carries that mount's pelt; recipes that make a hide from
@@ -312,36 +312,36 @@ namespace Taxidermy.Handbook
 
         private static List<GridRecipe> GridFor(ICoreAPI api, List<GridRecipe> original)
         {
-            lock (gate) if (grid.From == original && grid.N == original.Count && grid.Mine != null) return grid.Mine;
+            lock (gate) if (grid.From == original && grid.Count == original.Count && grid.Expanded != null) return grid.Expanded;
 
             // Recipes making a mount are grouped for per-pelt copying, and recipes making a hide
             // from a hide for per-output copying. Everything else stays plain.
-            var charm = original.Where(r => r?.Output?.ResolvedItemStack?.Collectible is ItemMount && r.ResolvedIngredients != null).ToList();
-            var head  = original.Where(r => r?.Output?.ResolvedItemStack?.Collectible is ItemTaxidermyHide && r.ResolvedIngredients?.Any(i => i?.ResolvedItemStack?.Collectible is ItemTaxidermyHide) == true).ToList();
-            var plain = original.Except(charm).Except(head).ToList();
+            var mountRecipes = original.Where(r => r?.Output?.ResolvedItemStack?.Collectible is ItemMount && r.ResolvedIngredients != null).ToList();
+            var hideRecipes = original.Where(r => r?.Output?.ResolvedItemStack?.Collectible is ItemTaxidermyHide && r.ResolvedIngredients?.Any(i => i?.ResolvedItemStack?.Collectible is ItemTaxidermyHide) == true).ToList();
+            var plain = original.Except(mountRecipes).Except(hideRecipes).ToList();
 
             // Maps each pelt value to the first mount recipe whose head ingredient carries it. The
             // value is read from the resolved attributes first, then from the stack's attributes.
-            var good = new Dictionary<string, GridRecipe>();
-            foreach (var recipe in charm)
+            var byPelt = new Dictionary<string, GridRecipe>();
+            foreach (var recipe in mountRecipes)
             {
-                var hide = recipe.ResolvedIngredients.FirstOrDefault(i => i?.ResolvedItemStack?.Collectible is ItemHead);
-                string key = hide?.ResolvedAttributes?.GetString("pelt") ?? hide?.ResolvedItemStack?.Attributes?.GetString("pelt");
-                if (key != null) good.TryAdd(key, recipe);
+                var head = recipe.ResolvedIngredients.FirstOrDefault(i => i?.ResolvedItemStack?.Collectible is ItemHead);
+                string key = head?.ResolvedAttributes?.GetString("pelt") ?? head?.ResolvedItemStack?.Attributes?.GetString("pelt");
+                if (key != null) byPelt.TryAdd(key, recipe);
             }
             // The listed mounts are taken from the output item of the first mount recipe.
-            var item = charm.FirstOrDefault()?.Output.ResolvedItemStack.Collectible;
+            var item = mountRecipes.FirstOrDefault()?.Output.ResolvedItemStack.Collectible;
             foreach (var made in (item == null ? Array.Empty<ItemStack>() : StacksOf(item).ToArray()))
             {
                 var data = Specimen.Of(made);
                 string pelt = data.GetString("pelt");
                 // A mount with no pelt, or with a pelt that no recipe's head carries, gets no
                 // copy.
-                if (pelt == null || !good.TryGetValue(pelt, out var from)) continue;
+                if (pelt == null || !byPelt.TryGetValue(pelt, out var from)) continue;
                 plain.Add(GridCopy(api, from, made));
             }
             // Each hide-from-hide recipe is copied once per listed stack of its output.
-            foreach (var recipe in head)
+            foreach (var recipe in hideRecipes)
                 foreach (var made in StacksOf(recipe.Output.ResolvedItemStack.Collectible))
                     plain.Add(GridCopy(api, recipe, made));
 
