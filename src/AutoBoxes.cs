@@ -66,16 +66,16 @@ public static class AutoBoxes {
 			// The first and last cells take the box's raw faces, so a face pulled in by Slack
 			// still reaches slightly past its cell. For X from -0.5 to 1.5 the cells are -1, 0 and
 			// 1, holding 0.5–1, 0–1 and 0–0.5 in their own frames.
-			var x = (cx == x1 ? box.X1 : Math.Max(box.X1, cx)) - cx;
-			var x3 = (cx == x2 - 1 ? box.X2 : Math.Min(box.X2, cx + 1)) - cx;
-			var y = (cy == y1 ? box.Y1 : Math.Max(box.Y1, cy)) - cy;
-			var y3 = (cy == y2 - 1 ? box.Y2 : Math.Min(box.Y2, cy + 1)) - cy;
-			var z = (cz == z1 ? box.Z1 : Math.Max(box.Z1, cz)) - cz;
-			var z3 = (cz == z2 - 1 ? box.Z2 : Math.Min(box.Z2, cz + 1)) - cz;
+			var lox = (cx == x1 ? box.X1 : Math.Max(box.X1, cx)) - cx;
+			var hix = (cx == x2 - 1 ? box.X2 : Math.Min(box.X2, cx + 1)) - cx;
+			var loy = (cy == y1 ? box.Y1 : Math.Max(box.Y1, cy)) - cy;
+			var hiy = (cy == y2 - 1 ? box.Y2 : Math.Min(box.Y2, cy + 1)) - cy;
+			var loz = (cz == z1 ? box.Z1 : Math.Max(box.Z1, cz)) - cz;
+			var hiz = (cz == z2 - 1 ? box.Z2 : Math.Min(box.Z2, cz + 1)) - cz;
 			// Only a degenerate box reaches this: one with X1 equal to X2 lands in a single cell
 			// with zero width, so Cut returns nothing.
-			if (x3 - x <= Eps || y3 - y <= Eps || z3 - z <= Eps) continue;
-			cut[(cx, cy, cz)] = new Cuboidf(x, y, z, x3, y3, z3);
+			if (hix - lox <= Eps || hiy - loy <= Eps || hiz - loz <= Eps) continue;
+			cut[(cx, cy, cz)] = new Cuboidf(lox, loy, loz, hix, hiy, hiz);
 		}
 		return cut;
 	}
@@ -120,20 +120,20 @@ public static class AutoBoxes {
 		// The owner's own cell is dropped even when it is wanted.
 		var want = new HashSet<(int, int, int)>(wanted
 			.Where(o => o != (0, 0, 0)));
-		var fix = new List<(int, int, int)>();
+		var nowHeld = new List<(int, int, int)>();
 		// A held cell survives only if it is still wanted and still holds a filler of ours.
 		// Anything else is released, which leaves blocks that are not ours standing. A null held
 		// list counts as empty.
 		foreach (var o in held ?? Array.Empty<(int, int, int)>()) {
-			if (want.Contains(o) && IsOurs(world, owner, o)) fix.Add(o);
+			if (want.Contains(o) && IsOurs(world, owner, o)) nowHeld.Add(o);
 			else Release(world, owner, o);
 		}
 		var filler = world.GetBlock(new AssetLocation(FillerCode));
 		// Without the filler block only the kept cells come back, and the released ones are
 		// already gone.
-		if (filler is null) return fix;
+		if (filler is null) return nowHeld;
 		foreach (var o in want) {
-			if (fix.Contains(o)) continue;
+			if (nowHeld.Contains(o)) continue;
 			var pos = owner.AddCopy(o.Item1, o.Item2, o.Item3);
 			var ba = world.BlockAccessor;
 			// Any solid or fluid block keeps the cell unfilled, and that cell stays out of the
@@ -145,11 +145,11 @@ public static class AutoBoxes {
 			ba.SetBlock(filler.Id, pos);
 			// New fillers placed here get the owner but no box and a false solid flag.
 			if (ba.GetBlockEntity(pos) is BEAutoBoxesFiller f) f.SetOwner(owner, null, false);
-			fix.Add(o);
+			nowHeld.Add(o);
 		}
 		// Holds the kept cells plus the newly filled ones, which the caller must store to release
 		// them later.
-		return fix;
+		return nowHeld;
 	}
 
 	/// <summary>

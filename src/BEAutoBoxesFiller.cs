@@ -66,8 +66,8 @@ public class BEAutoBoxesFiller : BlockEntity
         // The owner's own answer wins: its selection boxes include this cell or
         // they do not. The carried box and the Valid gate are only the fallback.
         var holds = Owner != null
-            ? ba.GetBlockEntity(Owner) is IAutoBoxesOwner inOne
-                ? inOne.AutoBoxesAt(Pos).Length != 0
+            ? ba.GetBlockEntity(Owner) is IAutoBoxesOwner boxesOwner
+                ? boxesOwner.AutoBoxesAt(Pos).Length != 0
                 : Carried != null && AutoBoxes.Valid(ba, Owner)
             : false;
         // An unowned filler never holds, so it is always removed. While the filler holds, the

@@ -36,8 +36,8 @@ public class BlockAutoBoxesFiller : Block
         var be = Be(blockAccessor, pos);
         var owner = OwnerOf(blockAccessor, pos);
         if (owner == null) return System.Array.Empty<Cuboidf>();
-        if (blockAccessor.GetBlockEntity(owner) is IAutoBoxesOwner inOne)
-            return inOne.AutoBoxesAt(pos);
+        if (blockAccessor.GetBlockEntity(owner) is IAutoBoxesOwner boxesOwner)
+            return boxesOwner.AutoBoxesAt(pos);
         // `be` cannot be null here, since a non-null owner was read from it.
         if (be.Carried == null) return System.Array.Empty<Cuboidf>();
         // This is the offset from the owner to this cell; for example, a filler at (10,64,5) with
@@ -56,8 +56,8 @@ public class BlockAutoBoxesFiller : Block
         // Valid.
         var owner = be?.Owner;
         if (owner == null) return System.Array.Empty<Cuboidf>();
-        if (blockAccessor.GetBlockEntity(owner) is IAutoBoxesOwner inOne)
-            return inOne.AutoCollisionAt(pos) ?? System.Array.Empty<Cuboidf>();
+        if (blockAccessor.GetBlockEntity(owner) is IAutoBoxesOwner boxesOwner)
+            return boxesOwner.AutoCollisionAt(pos) ?? System.Array.Empty<Cuboidf>();
         if (!be.Solid || be.Carried == null || !AutoBoxes.Valid(blockAccessor, owner))
             return System.Array.Empty<Cuboidf>();
         // The piece is cached in the entity, so repeated collision queries don't rebuild it.
