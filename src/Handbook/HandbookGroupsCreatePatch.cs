@@ -40,16 +40,16 @@ public static class HandbookGroupsCreatePatch
         catch (System.Exception e) { ___capi?.Logger?.Warning("[HandbookGroups] Handbook pages not grouped: {0}", e.Message); }
     }
 
-    private static void Group(ICoreClientAPI ___capi, ref List<GuiHandbookPage> __result)
+    private static void Group(ICoreClientAPI capi, ref List<GuiHandbookPage> pages)
     {
-        if (__result == null) return;
+        if (pages == null) return;
         // Seeded with every existing code, so an extra stack never adds a second page under a code
         // already in use.
-        var pageCodes = new HashSet<string>(__result.Select(p => p.PageCode));
+        var pageCodes = new HashSet<string>(pages.Select(p => p.PageCode));
         var seen = new HashSet<CollectibleObject>();
         var extras = new List<GuiHandbookPage>();
         // Extra member stacks named by a rule get pages of their own, so they can join their group.
-        foreach (var sp in __result.OfType<GuiHandbookItemStackPage>())
+        foreach (var sp in pages.OfType<GuiHandbookItemStackPage>())
         {
             // Each collectible's rule is consulted once, so a collectible shown on many variant
             // pages adds its extra stacks only once.
@@ -60,16 +60,16 @@ public static class HandbookGroupsCreatePatch
             {
                 if (stack?.Collectible == null) continue;
                 GuiHandbookItemStackPage p;
-                try { p = new GuiHandbookItemStackPage(___capi, stack); } catch { continue; }
+                try { p = new GuiHandbookItemStackPage(capi, stack); } catch { continue; }
                 if (pageCodes.Add(p.PageCode)) extras.Add(p);
                 else p.Dispose(); // a page with this code already exists
             }
         }
         // Appended before bucketing, so the extra pages are grouped in the same pass as the
         // vanilla ones.
-        __result.AddRange(extras);
+        pages.AddRange(extras);
         var buckets = new Dictionary<(object shared, string key), (HandbookGroups.Rule rule, List<GuiHandbookItemStackPage> pages)>();
-        foreach (var page in __result.OfType<GuiHandbookItemStackPage>())
+        foreach (var page in pages.OfType<GuiHandbookItemStackPage>())
         {
             HandbookGroups.Rule r;
             // A page whose rule lookup throws stays an ordinary, ungrouped page.
@@ -94,8 +94,8 @@ public static class HandbookGroupsCreatePatch
             HandbookGroupPage page;
             // Even a one-member bucket becomes a group page. If the constructor throws, none of
             // the bucket's pages enter pageByItem, so all of them stay in the list unchanged.
-            try { page = new HandbookGroupPage(___capi, stacks, key, HandbookGroups.TitleOf(stacks[0], rule)); }
-            catch (System.Exception e) { ___capi?.Logger?.Warning("[HandbookGroups] {0}: pages left ungrouped: {1}", stacks[0]?.Collectible?.Code, e.Message); continue; }
+            try { page = new HandbookGroupPage(capi, stacks, key, HandbookGroups.TitleOf(stacks[0], rule)); }
+            catch (System.Exception e) { capi?.Logger?.Warning("[HandbookGroups] {0}: pages left ungrouped: {1}", stacks[0]?.Collectible?.Code, e.Message); continue; }
             foreach (var m in bucketPages)
             {
                 pageByItem[m] = page;
@@ -104,7 +104,7 @@ public static class HandbookGroupsCreatePatch
         }
         var newList = new List<GuiHandbookPage>();
         var inserted = new HashSet<HandbookGroupPage>();
-        foreach (var p in __result)
+        foreach (var p in pages)
         {
             if (p is GuiHandbookItemStackPage isp && pageByItem.TryGetValue(isp, out var g))
             {
@@ -117,10 +117,10 @@ public static class HandbookGroupsCreatePatch
         }
         // ConditionalWeakTable.Add throws when the key is already present, so the index from an
         // earlier build is removed first.
-        indexes.Remove(___capi);
-        indexes.Add(___capi, index);
+        indexes.Remove(capi);
+        indexes.Add(capi, index);
         // Assigning through ref replaces the list that the patched method returns.
-        __result = newList;
+        pages = newList;
     }
 
     /// <summary>Maps a member's page code to its group page and selects that member there; returns whether the
