@@ -81,9 +81,9 @@ public class BlockAutoBoxesFiller : Block
         // (1.3,0.5,0.5).
         if (selection.HitPosition != null)
             forwarded.HitPosition = selection.HitPosition.AddCopy(
-                (float)(selection.Position.X - owner.X),
-                (float)(selection.Position.Y - owner.Y),
-                (float)(selection.Position.Z - owner.Z));
+                selection.Position.X - owner.X,
+                selection.Position.Y - owner.Y,
+                selection.Position.Z - owner.Z);
         // The box index picked among the filler's boxes is not carried over, so the owner always
         // sees index 0.
         forwarded.SelectionBoxIndex = 0;
