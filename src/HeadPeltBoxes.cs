@@ -160,7 +160,7 @@ public static class HeadPeltBoxes
         // A snapshot of the keys, because entries are removed inside the loop.
         foreach (var pos in Pending.Keys.ToArray())
         {
-            // A null result without gone counts one failed try: counts 0 through 21 pass the
+            // A null result without gone counts one failed try: counts 0 through 20 pass the
             // check, so the 22nd failure, about 11 seconds in, drops the position.
             var measured = Measure(pos, out bool gone);
             if (measured != null)
