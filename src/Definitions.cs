@@ -172,8 +172,8 @@ public sealed class HeadSkinningDrop
             : world.GetItem(location);
         // A size entry replaces Quantity rather than scaling it. With no map, or no entry for
         // size, Quantity applies.
-        float baseQuantity = QuantityBySize != null && QuantityBySize.TryGetValue(size, out var mul)
-            ? mul
+        float baseQuantity = QuantityBySize != null && QuantityBySize.TryGetValue(size, out var bySize)
+            ? bySize
             : Quantity;
         // Fractions round up at random in proportion to the fraction. So 1.5 gives 1 or 2 equally
         // often, and 0.3 gives 0, and thus no stack, seven times in ten.

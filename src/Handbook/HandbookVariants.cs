@@ -245,19 +245,19 @@ namespace Taxidermy.Handbook
             if (page == null || props == null) return props;
             try
             {
-                var of = Specimen.Of(stack);
-                if (of == null) return props;
+                var specimen = Specimen.Of(stack);
+                if (specimen == null) return props;
                 var shown = Specimen.Of(page);
                 // When the stack is the same definition and creature as the page, the page's data
                 // is used, so the resulting hide shows the page's coat.
-                if (shown != null && shown.GetString("definition") == of.GetString("definition") && shown.GetString("entityCode") == of.GetString("entityCode")) of = shown;
+                if (shown != null && shown.GetString("definition") == specimen.GetString("definition") && shown.GetString("entityCode") == specimen.GetString("entityCode")) specimen = shown;
                 TransitionableProperties[] result = null;
                 for (int i = 0; i < props.Length; i++)
                 {
                     // Only entries whose result is a plain hide, without specimen data, are
                     // redirected.
                     if (props[i]?.TransitionedStack is not JsonItemStack next || next.ResolvedItemstack is not ItemStack hide || hide.Collectible is not ItemTaxidermyHide || Specimen.Of(hide) != null) continue;
-                    if (VariantOf(api, hide.Collectible, of) is not ItemStack variant) continue;
+                    if (VariantOf(api, hide.Collectible, specimen) is not ItemStack variant) continue;
                     (result ??= (TransitionableProperties[])props.Clone())[i] = props[i].Clone();
                     result[i].TransitionedStack.ResolvedItemstack = Sized(variant, hide.StackSize);
                 }
